@@ -186,12 +186,12 @@ internal sealed class WinTrustOperation : IDisposable {
         uint providerFlags = checkRevocation
             ? WinTrustRevocationCheckChainExcludeRoot
             : WinTrustRevocationCheckNone;
-        if (policy is RevocationPolicy.CachedOnly or RevocationPolicy.RpmUpstreamCompatible) {
+        if (policy is RevocationPolicy.CacheOnlyStrict or RevocationPolicy.CacheOnlyBestEffort) {
             // These policies must not fetch revocation data over the network,
             // so the provider is restricted to cached URL retrieval.
             providerFlags |= WinTrustCacheOnlyUrlRetrieval;
         }
-        // Example: checkRevocation true with CachedOnly gives ProviderFlags 0x80 | 0x1000 =
+        // Example: checkRevocation true with CacheOnlyStrict gives ProviderFlags 0x80 | 0x1000 =
         // 0x1080. False with the same policy gives 0x10 | 0x1000 = 0x1010, since the cache-only
         // bit is added whatever checkRevocation is.
         trustDataPointer = AllocateStructure(new WinTrustData {

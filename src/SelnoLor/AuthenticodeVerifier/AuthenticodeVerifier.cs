@@ -4,8 +4,8 @@
  * opening, then EvaluateStableFile runs a Windows trust check on the open handle. A zero status
  * leads to EvaluateSuccessfulOperation, which requires an accepted timestamp and a pinned signing
  * key. Under a best-effort policy, a failure limited to revocation availability triggers a second
- * pass with fallback disabled, and success on that pass is marked degraded. Unexpected native
- * statuses throw instead of returning false, and each rejection is logged with its stage.
+ * pass with revocation checking disabled, and success on that pass is marked degraded. Unexpected
+ * native statuses throw instead of returning false, and each rejection is logged with its stage.
  */
 using Microsoft.Extensions.Logging;
 using Ellavan.AuthenticodeVerification;
@@ -151,7 +151,7 @@ public sealed class AuthenticodeVerifier
                 stableFile.Handle,
                 stableFile.FinalPath,
                 effectivePolicy,
-                allowBestEffortFallback: true);
+                checkRevocation: true);
 
             // Zero means Windows accepted the signature, which is necessary but not enough: the
             // timestamp and key pin are still checked.
@@ -188,7 +188,7 @@ public sealed class AuthenticodeVerifier
         }
         finally
         {
-            operation?.Dispose(suppressExceptions: finalizationException is not null);
+            operation?.Dispose(suppressCloseFailure: finalizationException is not null);
         }
     }
 
@@ -199,13 +199,13 @@ public sealed class AuthenticodeVerifier
 
         try
         {
-            // The confirmation pass disables fallback, so acceptance now needs status zero and any
-            // validation rejection is final.
+            // The confirmation pass disables revocation checking, so acceptance now needs status zero
+            // and any validation rejection is final.
             confirmation = WinTrustOperation.Verify(
                 stableFile.Handle,
                 stableFile.FinalPath,
                 effectivePolicy,
-                allowBestEffortFallback: false);
+                checkRevocation: false);
 
             if (confirmation.Status != 0)
             {
@@ -228,7 +228,7 @@ public sealed class AuthenticodeVerifier
         }
         finally
         {
-            confirmation?.Dispose(suppressExceptions: finalizationException is not null);
+            confirmation?.Dispose(suppressCloseFailure: finalizationException is not null);
         }
     }
 
