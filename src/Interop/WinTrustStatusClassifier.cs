@@ -52,7 +52,7 @@ internal static class WinTrustStatusClassifier {
     // Revocation-availability statuses.
     private const uint CryptENoRevocationCheck = 0x8009_2012;
     private const uint CryptERevocationOffline = 0x8009_2013;
-    private const uint CertERevocationFailure = 0x800B_000E;
+    private const uint CertERevocationFailure = 0x800B_010E;
 
     // Out-of-memory statuses, as Win32 codes and as HRESULT.
     private const uint EOutOfMemory = 0x8007_000E;
@@ -66,8 +66,8 @@ internal static class WinTrustStatusClassifier {
 
     /// <summary>
     /// The set also holds the two CRYPT_E revocation-availability codes, so IsValidationRejection
-    /// is true for them. CertERevocationFailure, 0x800B000E, lies below the CERT_E range start of
-    /// 0x800B0100 and is not in the set.
+    /// is true for them. CertERevocationFailure, 0x800B010E, is not in the set but lies within the
+    /// CERT_E range, so it is a rejection too.
     /// </summary>
     private static readonly HashSet<int> ValidationStatuses = new() {
         Status(ValidationStatus.NteBadSignature),

@@ -24,7 +24,7 @@ public sealed class RuleTests {
     [Theory]
     [InlineData(0x8009_2012u, true, true)]
     [InlineData(0x8009_2013u, true, true)]
-    [InlineData(0x800B_000Eu, true, false)]
+    [InlineData(0x800B_010Eu, true, true)]
     [InlineData(0x8009_2010u, false, true)]
     [InlineData(0x8009_2014u, false, false)]
     [InlineData(0x800B_0100u, false, true)]
