@@ -13,7 +13,7 @@ namespace Ellavan.AuthenticodeVerification.Interop;
 /// <summary>
 /// Describes the strong signature policy parameters passed to the trust provider.
 /// </summary>
-[StructLayout(LayoutKind.Sequential, Pack = 8)]
+[StructLayout(LayoutKind.Sequential, Pack = NativeLayout.InteropStructurePack)]
 internal struct CertStrongSignParameters
 {
     /// <summary>
@@ -29,7 +29,7 @@ internal struct CertStrongSignParameters
 /// <summary>
 /// Describes a certificate chain returned by the verification trust provider.
 /// </summary>
-[StructLayout(LayoutKind.Sequential, Pack = 8)]
+[StructLayout(LayoutKind.Sequential, Pack = NativeLayout.InteropStructurePack)]
 internal struct CertificateChainContext
 {
     public uint Size;
@@ -62,7 +62,7 @@ internal struct CertificateChainContext
 /// <summary>
 /// Describes one certificate within a verification chain.
 /// </summary>
-[StructLayout(LayoutKind.Sequential, Pack = 8)]
+[StructLayout(LayoutKind.Sequential, Pack = NativeLayout.InteropStructurePack)]
 internal struct CertificateChainElement
 {
     public uint Size;
@@ -87,7 +87,7 @@ internal struct CertificateChainElement
 /// <summary>
 /// Describes a certificate owned by the Windows certificate store.
 /// </summary>
-[StructLayout(LayoutKind.Sequential, Pack = 8)]
+[StructLayout(LayoutKind.Sequential, Pack = NativeLayout.InteropStructurePack)]
 internal struct CertificateContext
 {
     public uint EncodingType;
@@ -108,7 +108,7 @@ internal struct CertificateContext
 /// <summary>
 /// Describes one simple chain within a certificate chain context.
 /// </summary>
-[StructLayout(LayoutKind.Sequential, Pack = 8)]
+[StructLayout(LayoutKind.Sequential, Pack = NativeLayout.InteropStructurePack)]
 internal struct CertificateSimpleChain
 {
     public uint Size;
@@ -136,7 +136,7 @@ internal struct CertificateSimpleChain
 /// <summary>
 /// Carries certificate and chain-building error and information status flags.
 /// </summary>
-[StructLayout(LayoutKind.Sequential, Pack = 8)]
+[StructLayout(LayoutKind.Sequential, Pack = NativeLayout.InteropStructurePack)]
 internal struct CertificateTrustStatus
 {
     public uint ErrorStatus;
@@ -147,7 +147,7 @@ internal struct CertificateTrustStatus
 /// <summary>
 /// Describes a certificate collected by the trust provider internal signer state.
 /// </summary>
-[StructLayout(LayoutKind.Sequential, Pack = 8)]
+[StructLayout(LayoutKind.Sequential, Pack = NativeLayout.InteropStructurePack)]
 internal struct CryptProviderCertificate
 {
     public uint Size;
@@ -188,7 +188,7 @@ internal struct CryptProviderCertificate
 /// <summary>
 /// Provides a partial managed view of the native trust provider internal state.
 /// </summary>
-[StructLayout(LayoutKind.Sequential, Pack = 8)]
+[StructLayout(LayoutKind.Sequential, Pack = NativeLayout.InteropStructurePack)]
 internal struct CryptProviderData
 {
     /// <summary>
@@ -269,7 +269,7 @@ internal struct CryptProviderData
 /// <summary>
 /// Represents one signer observed by the trust provider.
 /// </summary>
-[StructLayout(LayoutKind.Sequential, Pack = 8)]
+[StructLayout(LayoutKind.Sequential, Pack = NativeLayout.InteropStructurePack)]
 internal struct CryptProviderSigner
 {
     public uint Size;
@@ -300,7 +300,7 @@ internal struct CryptProviderSigner
 /// <summary>
 /// Describes the inputs and behavior of the Windows file trust action.
 /// </summary>
-[StructLayout(LayoutKind.Sequential, Pack = 8)]
+[StructLayout(LayoutKind.Sequential, Pack = NativeLayout.InteropStructurePack)]
 internal struct WinTrustData
 {
     public uint Size;
@@ -341,7 +341,7 @@ internal struct WinTrustData
 /// <summary>
 /// Identifies the already-open file handle whose trust policy is evaluated.
 /// </summary>
-[StructLayout(LayoutKind.Sequential, Pack = 8)]
+[StructLayout(LayoutKind.Sequential, Pack = NativeLayout.InteropStructurePack)]
 internal struct WinTrustFileInfo
 {
     public uint Size;
@@ -360,7 +360,7 @@ internal struct WinTrustFileInfo
 /// <summary>
 /// Selects which Authenticode signature of a file is verified.
 /// </summary>
-[StructLayout(LayoutKind.Sequential, Pack = 8)]
+[StructLayout(LayoutKind.Sequential, Pack = NativeLayout.InteropStructurePack)]
 internal struct WinTrustSignatureSettings
 {
     public uint Size;
