@@ -393,13 +393,11 @@ internal static class ProviderStateInspector {
     private static bool IsPermittedTrustStatus(
         uint errorStatus,
         ref bool observedAvailabilityFailure) {
-        const uint WholeChainAvailabilityBits =
-            PermittedRevocationAvailabilityBits;
-        const uint ForbiddenBits = ~WholeChainAvailabilityBits;
+        const uint ForbiddenBits = ~PermittedRevocationAvailabilityBits;
         if ((errorStatus & ForbiddenBits) != 0) {
             return false;
         }
-        if ((errorStatus & WholeChainAvailabilityBits) != 0) {
+        if ((errorStatus & PermittedRevocationAvailabilityBits) != 0) {
             observedAvailabilityFailure = true;
         }
         return true;
